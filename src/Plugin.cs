@@ -646,6 +646,25 @@ namespace DeadBodyFix
         }
 
         /// <summary>
+        /// Moves the active limbs to the dead layer, or back to the damageable layer, and records
+        /// the change in hasChange. Undoing also sets the health back to HealthMax × health.
+        /// </summary>
+        public static void changeLayerInDead(int id, bool dead, float health)
+        {
+            foreach (var limb in Deadbody_Manager.client[id].Damage.DamageLimbs)
+            {
+                // Only active limbs are moved, so hidden or destroyed limbs keep their layer.
+                if (limb.gameObject.active && limb.gameObject.activeInHierarchy)
+                    limb.gameObject.layer = dead ? LayerManager.LAYER_ENEMY_DEAD : LayerManager.LAYER_ENEMY_DAMAGABLE;
+            }
+            Deadbody_Manager.hasChange[id] = dead;
+            if (!dead)
+            {
+                Deadbody_Manager.client[id].Damage.Health = Deadbody_Manager.client[id].Damage.HealthMax * health;
+            }
+        }
+
+        /// <summary>
         /// Runs once the forecast window has passed. If the layer was changed but no death arrived,
         /// the prediction is rolled back.
         /// </summary>
