@@ -152,6 +152,8 @@ namespace DeadBodyFix
                     lastSendTime[ID] = 0;
                     laterSendTime[ID] = 0;
                     SyncedDamageBase[ID] = __instance; 
+                    // The enemy's Deadbody_Moniter runs the delayed send in sendhealth.
+                    Deadbody_Manager.checkOrAdd(__instance.GetBaseAgent().TryCast<EnemyAgent>(), __instance.HealthMax);
                 }
                 if (lastHostHealth[ID] != __instance.Health)
                 {
@@ -525,8 +527,7 @@ namespace DeadBodyFix
         }
 
         /// <summary>
-        /// Also clears the host-side send state. The host never calls checkOrAdd, but its entries
-        /// are still removed here.
+        /// Also clears the host-side send state.
         /// </summary>
         public static void RemoveID(int id)
         {
@@ -789,8 +790,7 @@ namespace DeadBodyFix
                     }
                 }
 
-                // The host never calls checkOrAdd, so it adds no components. Delayed sends only
-                // run for enemies that have a component.
+                // Delayed sends scheduled on the host by Patch_RegisterDamage run here.
                 if(Patch_RegisterDamage.laterSendTime.ContainsKey(id))
                 {
                     if (Patch_RegisterDamage.laterSendTime[id] > 0 && Clock.Time >= Patch_RegisterDamage.laterSendTime[id])
