@@ -21,7 +21,8 @@ namespace UnityEngine
         }
 
         public static Vector3 up => new Vector3(0, 1, 0);
-        public Vector3 normalized => this * (1f / MathF.Sqrt(x * x + y * y + z * z));
+        public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+        public Vector3 normalized => magnitude > 1e-5f ? this * (1f / magnitude) : new Vector3(0, 0, 0);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
