@@ -128,18 +128,24 @@ namespace UnityEngine
         {
             foreach (var obj in Object.pendingDestroy.ToList())
             {
-                var gameObject = obj as GameObject ?? ((Component)obj).gameObject;
-                var gone = obj is GameObject ? gameObject.components.ToList() : new List<Component> { (Component)obj };
-                if (obj is GameObject)
+                if (obj is GameObject gameObject)
+                {
                     GameObject.live.Remove(gameObject);
-                foreach (var component in gone)
-                    if (gameObject.components.Remove(component))
-                        Call(component, "OnDestroy");
+                    gameObject.components.ToList().ForEach(Remove);
+                }
+                else
+                    Remove((Component)obj);
             }
             Object.pendingDestroy.Clear();
             foreach (var gameObject in GameObject.live.Where(g => g.activeInHierarchy).ToList())
                 foreach (var behaviour in gameObject.components.OfType<Behaviour>().Where(b => b.enabled).ToList())
                     Call(behaviour, "Update");
+        }
+
+        private static void Remove(Component component)
+        {
+            if (component.gameObject.components.Remove(component))
+                Call(component, "OnDestroy");
         }
 
         private static void Call(Component component, string message) =>
