@@ -790,15 +790,16 @@ namespace DeadBodyFix
                     }
                 }
 
-                // Delayed sends scheduled on the host by Patch_RegisterDamage run here.
-                if(Patch_RegisterDamage.laterSendTime.ContainsKey(id))
-                {
-                    if (Patch_RegisterDamage.laterSendTime[id] > 0 && Clock.Time >= Patch_RegisterDamage.laterSendTime[id])
-                    {
-                        Patch_RegisterDamage.sendhealth(id);
-                    }
-                }
+            }
 
+            // Delayed sends scheduled on the host by Patch_RegisterDamage run here, also for an
+            // enemy that is not predicted, since every living enemy is resent.
+            if(IsInLevel && Patch_RegisterDamage.laterSendTime.ContainsKey(id))
+            {
+                if (Patch_RegisterDamage.laterSendTime[id] > 0 && Clock.Time >= Patch_RegisterDamage.laterSendTime[id])
+                {
+                    Patch_RegisterDamage.sendhealth(id);
+                }
             }
         }
 

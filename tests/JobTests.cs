@@ -155,6 +155,14 @@ namespace DeadBodyFix.Tests
             Run(0.05f);
             enemy.Damage.RegisterDamage(10f);
             Assert.Equal(new[] { 90f, 80f, 70f }, enemy.Damage.SentHealth);
+
+            // An enemy type with health regeneration is never predicted, but is resent the same.
+            var regen = Spawn(RegenType);
+            regen.Damage.RegisterDamage(10f);
+            Clock.Time += 0.005f;
+            regen.Damage.RegisterDamage(10f);
+            Run(0.02f);
+            Assert.Equal(new[] { 90f, 80f }, regen.Damage.SentHealth);
         }
 
         [Fact]
