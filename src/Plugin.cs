@@ -23,7 +23,7 @@ namespace DeadBodyFix
     /// find it in the chainloader.
     /// </summary>
     [BepInPlugin("Mibevo.DeadBodyFix", "DeadBodyFix", "1.7.1")]
-    [BepInDependency("GTFO.EECustomization", flags: BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EECUtil.PLUGIN_GUID, flags: BepInDependency.DependencyFlags.SoftDependency)]
     public class EntryPoint : BasePlugin
     {
         public static ConfigEntry<bool> config_debug { get; private set; }
