@@ -138,8 +138,7 @@ namespace DeadBodyFix
                     {
                         aloneKilled[id] = true;
                     }
-                    var __DamageLimbs = __instance.Damage.DamageLimbs;
-                    foreach (var limb in __DamageLimbs)
+                    foreach (var limb in __instance.Damage.DamageLimbs)
                     {
                         // Only active limbs are moved, so hidden or destroyed limbs keep their
                         // layer.
@@ -205,8 +204,7 @@ namespace DeadBodyFix
                     }
 
 
-                    var __DamageLimbs = client[id].Damage.DamageLimbs;
-                    foreach (var limb in __DamageLimbs)
+                    foreach (var limb in client[id].Damage.DamageLimbs)
                     {
                         if (limb.gameObject.active && limb.gameObject.activeInHierarchy)
                             limb.gameObject.layer = LayerManager.LAYER_ENEMY_DAMAGABLE;
